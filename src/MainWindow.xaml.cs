@@ -468,7 +468,7 @@ public partial class MainWindow : Window
         {
             // Package stages are measured in bytes and other stages in counts. For example, 50 MB
             // of a 200 MB package shows the bar at a quarter.
-            var candidate = p.Stage is Updater.Stage.Package or Updater.Stage.PackageDownload;
+            var candidate = p.Stage is Updater.Stage.PackageVerification or Updater.Stage.PackageDownload;
             // The indeterminate flag stays set until a later stage clears it or a caller's finally
             // resets it.
             Progress.IsIndeterminate = p.Stage == Updater.Stage.PackageVerification;

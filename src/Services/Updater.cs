@@ -7,8 +7,10 @@
  * through FullPath before it is touched.
  */
 using System.Collections.Concurrent;
+using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 
@@ -254,7 +256,7 @@ public sealed class Updater(HttpClient http)
                                 long previousSize = File.Exists(temp) ? new FileInfo(temp).Length : 0;
                                 try
                                 {
-                                    using HttpResponseMessage response = await http.GetAsync(file.Url, HttpCompletionOption.ResponseHeadersRead, token);
+                                    using HttpResponseMessage response = await http.GetAsync($"{manifest.BaseUrl.TrimEnd('/')}/{file.Path}", HttpCompletionOption.ResponseHeadersRead, token);
                                     // 403 and 404 never create the temp file, so the stall test in
                                     // the catch sees no growth and gives up without retrying.
                                     if (response.StatusCode == HttpStatusCode.Forbidden || response.StatusCode == HttpStatusCode.NotFound)
@@ -279,6 +281,8 @@ public sealed class Updater(HttpClient http)
                                         ReportProgress(file.Path, additionalBytes: read);
                                         await destination.WriteAsync(buffer.AsMemory(0, read), token);
                                     }
+                                    // Closed before the hash reads it and the move replaces the file.
+                                    await destination.DisposeAsync();
                                     if (written != file.Size)
                                         throw new InvalidDataException($"{file.Path}: tamaño esperado {file.Size:N0}, recibido {written:N0}. Descarga incompleta; vuelve a intentar.");
 
