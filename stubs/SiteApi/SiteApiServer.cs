@@ -81,7 +81,7 @@ public static class SiteApiServer
             client.Version,
             BaseUrl = BaseUrl(r) + "/launcher/files",
             client.Files,
-            Package = new { Url = BaseUrl(r) + "/launcher/package", Sha256 = Sha256(client.Package), Size = client.Package.Length },
+            Package = new { Url = BaseUrl(r) + "/launcher/package", Sha256 = client.PackageSha256, Size = client.Package.Length },
         });
         api.MapGet("/launcher/files/{**path}", (string path) =>
             client.Files.Any(f => f.Path == path)
@@ -152,20 +152,22 @@ public static class SiteApiServer
         {
             Root = root;
             Files = Directory.GetFiles(root, "*", SearchOption.AllDirectories)
-                .Select(f => (Full: f, Path: Path.GetRelativePath(root, f).Replace('\\', '/')))
+                .Select(f => (Path: Path.GetRelativePath(root, f).Replace('\\', '/'), Bytes: File.ReadAllBytes(f)))
                 .OrderBy(f => f.Path, StringComparer.Ordinal)
-                .Select(f => new ManifestFile(f.Path, new FileInfo(f.Full).Length, Sha256(File.ReadAllBytes(f.Full))))
+                .Select(f => new ManifestFile(f.Path, f.Bytes.Length, Sha256(f.Bytes)))
                 .ToList();
             Version = Sha256(Encoding.UTF8.GetBytes(string.Join("\n", Files.Select(f => $"{f.Path}:{f.Sha256}"))))[..12];
             using var zip = new MemoryStream();
             ZipFile.CreateFromDirectory(root, zip);
             Package = zip.ToArray();
+            PackageSha256 = Sha256(Package);
         }
 
         public string Root { get; }
         public string Version { get; }
         public List<ManifestFile> Files { get; }
         public byte[] Package { get; }
+        public string PackageSha256 { get; }
     }
 
     private sealed record ManifestFile(string Path, long Size, string Sha256);
