@@ -258,7 +258,7 @@ public sealed class Updater(HttpClient http)
                                 {
                                     using HttpResponseMessage response = await http.GetAsync($"{manifest.BaseUrl.TrimEnd('/')}/{file.Path}", HttpCompletionOption.ResponseHeadersRead, token);
                                     // 403 and 404 never create the temp file, so the stall test in
-                                    // the catch sees no growth and gives up without retrying.
+                                    // the catch gives up on them without retrying.
                                     if (response.StatusCode == HttpStatusCode.Forbidden || response.StatusCode == HttpStatusCode.NotFound)
                                         throw new HttpRequestException($"{(int)response.StatusCode} en {file.Path}", null, response.StatusCode);
                                     response.EnsureSuccessStatusCode();
@@ -307,8 +307,10 @@ public sealed class Updater(HttpClient http)
                                     // grow and is still short. For example, with a 10 MB file,
                                     // attempt 1 stops at 3 MB and retries. If attempt 2 also stops
                                     // at 3 MB, the download fails. A hash mismatch leaves the file
-                                    // at full size, so it is still retried.
-                                    if (attempt == MaxRetries || (currentSize <= previousSize && currentSize < file.Size))
+                                    // at full size, so it is still retried. A first attempt has no
+                                    // previous one to compare, so only a 403 or 404 stops it.
+                                    if (attempt == MaxRetries || (currentSize <= previousSize && currentSize < file.Size
+                                        && (attempt > 1 || ex is HttpRequestException { StatusCode: HttpStatusCode.Forbidden or HttpStatusCode.NotFound })))
                                     {
                                         if (File.Exists(temp)) File.Delete(temp);
                                         throw;

@@ -76,7 +76,7 @@ public class SiteApiTests(SiteApiFixture site) : IClassFixture<SiteApiFixture>
         check = await updater.CheckAsync(manifest, null, _ct);
         Assert.Equal(["config.ini"], check.Outdated.Select(f => f.Path));
         stages = new Stages();
-        await updater.InstallAsync(manifest, check, stages, _ct);
+        await new Updater(new HttpClient(new UnavailableOnce())).InstallAsync(manifest, check, stages, _ct);
         Assert.DoesNotContain(Updater.Stage.PackageDownload, stages.Seen);
         Assert.Empty((await updater.CheckAsync(manifest, null, _ct)).Outdated);
 
@@ -109,6 +109,19 @@ public class SiteApiTests(SiteApiFixture site) : IClassFixture<SiteApiFixture>
             new Progress<(long Done, long Total)>(), _ct));
         Assert.Equal("current launcher", File.ReadAllText(launcher));
         Assert.Equal(["TorteRen.exe"], Directory.GetFiles(LauncherConfig.GameDirectory, "TorteRen.exe*").Select(Path.GetFileName));
+    }
+
+    /// <summary>Answers the first request with 503, as a server that is down for a moment.</summary>
+    private sealed class UnavailableOnce() : DelegatingHandler(new SocketsHttpHandler())
+    {
+        private bool _answered;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (_answered) return base.SendAsync(request, ct);
+            _answered = true;
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.ServiceUnavailable));
+        }
     }
 
     private sealed class Stages : IProgress<Updater.Progress>
