@@ -20,18 +20,18 @@ namespace BriraZo.Launcher.Services;
 /// </summary>
 public sealed class AntiCheat
 {
-    private ApiClient.BlockedProcesses bw;
+    private ApiClient.BlockedProcesses _blocked;
 
     public AntiCheat(ApiClient.BlockedProcesses blocked)
     {
-        bw = blocked;
+        _blocked = blocked;
     }
 
     public Detection? Scan()
     {
         // Both the list entries and the process names are lowercased, which makes matching
         // case-insensitive.
-        HashSet<string> wanted = new(bw.Processes.Select((p) => p.ToLowerInvariant()));
+        HashSet<string> wanted = new(_blocked.Processes.Select((p) => p.ToLowerInvariant()));
 
         foreach (Process p in Process.GetProcesses())
         {
@@ -67,7 +67,7 @@ public sealed class AntiCheat
     private Detection? ScanWindowTitles()
     {
         Detection? found = null;
-        List<string> titles = bw.WindowTitles;
+        List<string> titles = _blocked.WindowTitles;
 
         EnumWindows((hwnd, _) =>
         {
