@@ -468,12 +468,12 @@ public partial class MainWindow : Window
         {
             // Package stages are measured in bytes and other stages in counts. For example, 50 MB
             // of a 200 MB package shows the bar at a quarter.
-            var candidate = p.Stage is Updater.Stage.PackageVerification or Updater.Stage.PackageDownload;
+            var packageStage = p.Stage is Updater.Stage.PackageVerification or Updater.Stage.PackageDownload;
             // The indeterminate flag stays set until a later stage clears it or a caller's finally
             // resets it.
             Progress.IsIndeterminate = p.Stage == Updater.Stage.PackageVerification;
-            Progress.Maximum = Math.Max(1, candidate ? p.TotalBytes : p.Total);
-            Progress.Value = candidate ? p.Bytes : p.Done;
+            Progress.Maximum = Math.Max(1, packageStage ? p.TotalBytes : p.Total);
+            Progress.Value = packageStage ? p.Bytes : p.Done;
             ProgressText.Text = p.Stage == Updater.Stage.PackageDownload
                 ? Strings.Translate("downloadingGame", Strings.Bytes(p.Bytes), Strings.Bytes(p.TotalBytes))
                 : p.Stage == Updater.Stage.PackageVerification
